@@ -59,12 +59,11 @@ namespace Jotunn.Entities
     public class CustomPiece
     {
         public GameObject PiecePrefab { get; }
-        public bool FixReference { get; }
         public PieceConfig Config { get; }
 
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
-            PiecePrefab = piecePrefab; FixReference = fixReference; Config = pieceConfig;
+            PiecePrefab = piecePrefab; Config = pieceConfig;
         }
     }
 }
