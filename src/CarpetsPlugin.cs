@@ -703,13 +703,13 @@ namespace Carpets
             // The whole chain, down to 1x1, is written into the variant's one texture.
             int total = 0, mips = 0;
             // Counts levels down to 1x1: 512x256 needs 10 levels, ending 4x2, 2x1, 1x1.
-            for (int ow_ = ow, oh_ = oh; ; )
+            for (int mipWidth = ow, mipHeight = oh; ; )
             {
-                total += Dxt1.Size(ow_, oh_);
+                total += Dxt1.Size(mipWidth, mipHeight);
                 mips++;
-                if (ow_ == 1 && oh_ == 1) break;
-                ow_ = Math.Max(1, ow_ / 2);
-                oh_ = Math.Max(1, oh_ / 2);
+                if (mipWidth == 1 && mipHeight == 1) break;
+                mipWidth = Math.Max(1, mipWidth / 2);
+                mipHeight = Math.Max(1, mipHeight / 2);
             }
             job.OutWidth = ow;
             job.OutHeight = oh;
